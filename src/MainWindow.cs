@@ -47,7 +47,7 @@ internal sealed class MainWindow : Form
                 (short)((long)message.LParam >> 16)));
             // The grab band scales with DPI and is never below 5 px. At 144 DPI it is 6 * 1.5 = 9
             // px, and at 96 DPI it is 6 px.
-            var border = Math.Max(5, (int)(6 * DeviceDpi / 96f));
+            var border = Math.Max(5, (int)(6 * WindowShape.Dpi(this) / 96f));
             bool left = point.X < border;
             bool right = point.X >= ClientSize.Width - border;
             bool top = point.Y < border;
@@ -123,7 +123,7 @@ internal sealed class MainWindow : Form
     /// starting a second navigation over it.
     /// </summary>
     private bool pagePending;
-    private string pageUrl = "https://www.pelravo.example/application";
+    private string pageUrl = "https://www.pelravo.com/application";
     private bool measuringSidebar;
     private bool allowClose, paymentOpened, smokeCompleted;
     private int nativeUpdateRequests;
@@ -165,7 +165,7 @@ internal sealed class MainWindow : Form
         // The updater gets a live InMeeting check so that it can tell whether a meeting is in
         // progress. It reports mandatory updates back through SetUpdateRequired.
         updater = new(this, () => InMeeting, SetUpdateRequired);
-        header = new WindowHeader(this);
+        header = new WindowHeader(this, status, JoinMeeting, () => Navigate(pageUrl));
 
         frame.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
         // The header row is 64 logical px. Resize rescales it to physical px, for example 64 * 120
@@ -237,7 +237,7 @@ internal sealed class MainWindow : Form
             // While the page is fullscreen the header row must stay at 0, so a resize must not
             // restore its height.
             if (frame.RowStyles.Count > 0 && !pageFullScreen)
-                frame.RowStyles[0].Height = (float)Math.Round(64 * DeviceDpi / 96.0);
+                frame.RowStyles[0].Height = (float)Math.Round(64 * WindowShape.Dpi(this) / 96.0);
         };
 
         Shown += async (_, _) => await Initialize();
@@ -688,7 +688,7 @@ internal sealed class MainWindow : Form
             // An OAuth return URL replaces the start page, except in smoke runs.
             NavigatePage(!smoke && oauthReturnUrl is not null
                 ? oauthReturnUrl
-                : "https://www.pelravo.example/application");
+                : "https://www.pelravo.com/application");
             if (!smoke)
             {
                 // The first update check is delayed by 1.5 s so that it does not compete with the
@@ -933,7 +933,7 @@ internal sealed class MainWindow : Form
         {
             TopMost = false;
             header.Visible = true;
-            frame.RowStyles[0].Height = (float)Math.Round(64 * DeviceDpi / 96.0);
+            frame.RowStyles[0].Height = (float)Math.Round(64 * WindowShape.Dpi(this) / 96.0);
             // Bounds are restored before the state, so a maximized window reopens over its earlier
             // normal rectangle.
             Bounds = previousBounds;

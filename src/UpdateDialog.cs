@@ -196,7 +196,7 @@ namespace DrariTia
             base.OnPaint(e);
             // Painting is done in device pixels, so the design values (20 px corner, accent bar)
             // are multiplied by DPI/96. At 144 DPI the corner radius becomes 30.
-            var scale = DeviceDpi / 96f;
+            var scale = WindowShape.Dpi(this) / 96f;
             e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
             using (var border = new Pen(Color.FromArgb(210, 215, 234)))
             using (var outline = WindowShape.Outline(new RectangleF(.5f, .5f, Width - 1, Height - 1), 20 * scale))

@@ -59,7 +59,7 @@ namespace DrariTia
         public static string OAuthAuthorize(string value)
         {
             // Only the Google authorize endpoint on this host, with no fragment, is passed on.
-            if (!Https(value, out var uri) || uri.Host != "YOUR_PROJECT_REF.supabase.co"
+            if (!Https(value, out var uri) || uri.Host != "your_project_ref.supabase.co"
                 || uri.AbsolutePath != "/auth/v1/authorize" || !string.IsNullOrEmpty(uri.Fragment)) return null;
             if (HttpUtility.ParseQueryString(uri.Query)["provider"] != "google") return null;
             return uri.AbsoluteUri;
