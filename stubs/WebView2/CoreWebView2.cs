@@ -17,11 +17,11 @@ using System.Threading.Tasks;
 namespace Microsoft.Web.WebView2.Core
 {
     public enum CoreWebView2PermissionState { Default = 0, Allow = 1, Deny = 2 }
-    public enum CoreWebView2PermissionKind { UnknownPermission = 0, Microphone = 1, Camera = 2, Geolocation = 3, Notifications = 4 }
+    public enum CoreWebView2PermissionKind { Microphone = 1, Camera = 2, Geolocation = 3 }
     public enum CoreWebView2CapturePreviewImageFormat { Png = 0, Jpeg = 1 }
     public enum CoreWebView2WebErrorStatus
     {
-        Unknown = 0, Timeout = 7, ConnectionAborted = 9, Disconnected = 11, CannotConnect = 12,
+        Unknown = 0, Timeout = 7, Disconnected = 11, CannotConnect = 12,
         HostNameNotResolved = 13, OperationCanceled = 14
     }
 
