@@ -18,12 +18,19 @@ namespace DrariTia
         private static readonly PropertyInfo DeviceDpi = typeof(Control).GetProperty("DeviceDpi");
 
         /// <summary>
+        /// Read once: WndProc asks for it on every hit test.
+        /// </summary>
+        private static readonly Lazy<float> ScreenDpi = new(() =>
+        {
+            using (var screen = Graphics.FromHwnd(IntPtr.Zero)) return screen.DpiX;
+        });
+
+        /// <summary>
         /// DeviceDpi where the framework has it, else the screen DPI of a Graphics.
         /// </summary>
         public static float Dpi(Control control)
         {
-            if (DeviceDpi != null) return (int)DeviceDpi.GetValue(control);
-            using (var screen = Graphics.FromHwnd(IntPtr.Zero)) return screen.DpiX;
+            return DeviceDpi != null ? (int)DeviceDpi.GetValue(control) : ScreenDpi.Value;
         }
 
         public static void Attach(Form form, int radius)
