@@ -15,6 +15,7 @@ using Microsoft.Web.WebView2.WinForms;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+[assembly: TestCollectionOrderer("PelraVo.Tests.InstallLast", "PelraVo.Tests")]
 
 namespace PelraVo.Tests
 {

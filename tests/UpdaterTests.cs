@@ -1,26 +1,28 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Collections.Generic;
 using System.Windows.Forms;
 using DrariTia;
 using Xunit;
+using Xunit.Abstractions;
 
 namespace PelraVo.Tests
 {
     /// <summary>Updates through the Updater as MainWindow builds and calls it, against the release stand-in.</summary>
     public class UpdaterTests : IDisposable
     {
-        private static readonly string Updates = Path.Combine(Ui.Data, "PelraVo", "Updates");
+        internal static readonly string Updates = Path.Combine(Ui.Data, "PelraVo", "Updates");
 
         public void Dispose()
         {
             foreach (var file in Directory.GetFiles(Ui.Downloads)) File.Delete(file);
         }
 
-        private static void Publish(string version, byte[] bytes) =>
+        internal static void Publish(string version, byte[] bytes) =>
             File.WriteAllBytes(Path.Combine(Ui.Downloads, "pelravo-setup-" + version + "-x64.exe"), bytes);
 
-        private static string[] Texts(Form dialog) => Ui.Find<Label>(dialog).Select(label => label.Text).ToArray();
+        internal static string[] Texts(Form dialog) => Ui.Find<Label>(dialog).Select(label => label.Text).ToArray();
 
         private static int Folders() => Directory.Exists(Updates) ? Directory.GetDirectories(Updates).Length : 0;
 
@@ -43,28 +45,6 @@ namespace PelraVo.Tests
                 shell.Core.Navigate("draritia-native://updates");
                 await message;
                 Assert.Contains("Ton logiciel est à jour", texts);
-            });
-        }
-
-        [Fact]
-        public void NewerInstaller_IsOfferedCheckedWrittenAndStarted()
-        {
-            var installer = File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Installer.exe"));
-            Publish("1.0.6", installer);
-            Ui.Run(async () =>
-            {
-                string[] texts = null;
-                var offer = Ui.Answer("Mettre à jour", dialog => texts = Texts(dialog));
-                using var shell = await Ui.Open();
-                await offer;
-                Assert.Contains("1.0.6", texts);
-                string arguments = null;
-                await Ui.Until(() => (arguments = Directory.Exists(Updates)
-                    ? Directory.GetFiles(Updates, "arguments.txt", SearchOption.AllDirectories).FirstOrDefault() : null) != null, "installer started");
-                await Ui.Until(() => File.ReadAllText(arguments).Length > 0, "installer arguments");
-                Assert.Equal("/SILENT /SUPPRESSMSGBOXES /NORESTART /SP- /DRARITIAUPDATE=1", File.ReadAllText(arguments));
-                Assert.Equal(installer, File.ReadAllBytes(Path.Combine(Path.GetDirectoryName(arguments), "PelraVo-Setup.exe")));
-                await Ui.Until(() => shell.Window.IsDisposed, "shell exited");
             });
         }
 
@@ -111,5 +91,45 @@ namespace PelraVo.Tests
                 await Ui.Until(() => shell.Window.IsDisposed, "refusing closes the shell");
             });
         }
+    }
+
+    /// <summary>
+    /// The install ends with Application.Exit, which Mono's Forms don't fully recover from in
+    /// one process: InstallLast runs this class after all the others.
+    /// </summary>
+    public class UpdateInstallTests : IDisposable
+    {
+        public void Dispose()
+        {
+            foreach (var file in Directory.GetFiles(Ui.Downloads)) File.Delete(file);
+        }
+
+        [Fact]
+        public void NewerInstaller_IsOfferedCheckedWrittenAndStarted()
+        {
+            var installer = File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Installer.exe"));
+            UpdaterTests.Publish("1.0.6", installer);
+            Ui.Run(async () =>
+            {
+                string[] texts = null;
+                var offer = Ui.Answer("Mettre à jour", dialog => texts = UpdaterTests.Texts(dialog));
+                using var shell = await Ui.Open();
+                await offer;
+                Assert.Contains("1.0.6", texts);
+                string arguments = null;
+                await Ui.Until(() => (arguments = Directory.Exists(UpdaterTests.Updates)
+                    ? Directory.GetFiles(UpdaterTests.Updates, "arguments.txt", SearchOption.AllDirectories).FirstOrDefault() : null) != null, "installer started");
+                await Ui.Until(() => File.ReadAllText(arguments).Length > 0, "installer arguments");
+                Assert.Equal("/SILENT /SUPPRESSMSGBOXES /NORESTART /SP- /DRARITIAUPDATE=1", File.ReadAllText(arguments));
+                Assert.Equal(installer, File.ReadAllBytes(Path.Combine(Path.GetDirectoryName(arguments), "PelraVo-Setup.exe")));
+                await Ui.Until(() => shell.Window.IsDisposed, "shell exited");
+            });
+        }
+    }
+
+    public class InstallLast : ITestCollectionOrderer
+    {
+        public IEnumerable<ITestCollection> OrderTestCollections(IEnumerable<ITestCollection> collections) =>
+            collections.OrderBy(collection => collection.DisplayName.EndsWith("." + nameof(UpdateInstallTests)));
     }
 }
