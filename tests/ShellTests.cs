@@ -14,6 +14,8 @@ namespace PelraVo.Tests
     {
         private const string Room = "https://www.pelravo.com/room/abc-defg-hij";
 
+        private static int HomeRequests() => Ui.SiteLog().Count(line => line.Contains("GET /application "));
+
         [Fact]
         public void Start_LoadsTheStartPageInTheMigratedProfile()
         {
@@ -168,10 +170,10 @@ namespace PelraVo.Tests
                 // Mono can't hand a URL to the system browser: Process.Start throws after the mark.
                 await Ui.Until(() => Ui.Field<bool>(shell.Window, "paymentOpened"), "payment marked");
                 Assert.Equal(Ui.Home, shell.Core.Source);
-                var requests = Ui.SiteLog().Count(line => line.Contains("GET /application "));
+                var requests = HomeRequests();
                 typeof(Form).GetMethod("OnActivated", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
                     .Invoke(shell.Window, new object[] { EventArgs.Empty });
-                await Ui.Until(() => Ui.SiteLog().Count(line => line.Contains("GET /application ")) > requests, "reload");
+                await Ui.Until(() => HomeRequests() > requests, "reload");
                 Assert.False(Ui.Field<bool>(shell.Window, "paymentOpened"));
             });
         }
@@ -191,9 +193,9 @@ namespace PelraVo.Tests
                 Assert.Contains(Enumerable.Range(0, before.Width),
                     x => Enumerable.Range(0, before.Height).Any(y => before.GetPixel(x, y) != after.GetPixel(x, y)));
 
-                var requests = Ui.SiteLog().Count(line => line.Contains("GET /application "));
+                var requests = HomeRequests();
                 shell.HeaderButton("Actualiser").PerformClick();
-                await Ui.Until(() => Ui.SiteLog().Count(line => line.Contains("GET /application ")) > requests, "reload");
+                await Ui.Until(() => HomeRequests() > requests, "reload");
                 await shell.Loaded(Ui.Home);
                 Assert.Equal("PelraVo · connexion sécurisée", shell.Status);
             });
