@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using DrariTia;
@@ -60,7 +61,8 @@ namespace PelraVo.Tests
             Ui.Run(() =>
             {
                 using var form = new Form { Size = new Size(900, 200) };
-                var header = new WindowHeader(form, new ToolStripStatusLabel("PelraVo"), () => { }, () => { }) { Dock = DockStyle.Top };
+                var status = new ToolStripStatusLabel("La connexion a été interrompue. Utilise Actualiser pour réessayer.");
+                var header = new WindowHeader(form, status, () => { }, () => { }) { Dock = DockStyle.Top };
                 form.Controls.Add(header);
                 header.SetSidebarWidth(-4);
                 Assert.Equal(0, header.SidebarWidthPixels);
@@ -69,6 +71,10 @@ namespace PelraVo.Tests
                 header.DrawToBitmap(image, new Rectangle(Point.Empty, image.Size));
                 Assert.Equal(WindowHeader.SidebarRail.ToArgb(), image.GetPixel(264 - 3, header.Height - 5).ToArgb());
                 Assert.NotEqual(WindowHeader.SidebarRail.ToArgb(), image.GetPixel(264 + 3, header.Height - 5).ToArgb());
+                // The caption is white over the rail and keeps its own colour past it, on the light header.
+                bool Caption(int x, Func<int, bool> colour) => Enumerable.Range(header.Height / 2 - 6, 12).Any(y => colour(image.GetPixel(x, y).ToArgb()));
+                Assert.Contains(Enumerable.Range(60, 200), x => Caption(x, argb => argb == Color.White.ToArgb()));
+                Assert.Contains(Enumerable.Range(268, 60), x => Caption(x, argb => argb != header.BackColor.ToArgb()));
                 return Task.CompletedTask;
             });
         }
