@@ -75,10 +75,10 @@ namespace DrariTia
 
         public static Bitmap Large()
         {
-            // The Bitmap is created before the stream is disposed; a null stream falls through to
-            // the executable's icon.
+            // A Bitmap needs its stream for as long as it lives, so a copy is returned before the
+            // stream is disposed; a null stream falls through to the executable's icon.
             using (Stream source = Resource("PelraVo.brand-256.png"))
-                if (source != null) return new Bitmap(source);
+                if (source != null) using (var image = new Bitmap(source)) return new Bitmap(image);
             using (Icon icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath))
                 return icon.ToBitmap();
         }

@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
+using System.Linq;
 using System.Windows.Forms;
 
 namespace DrariTia
@@ -209,8 +210,12 @@ namespace DrariTia
 
         protected override void Dispose(bool disposing)
         {
+            // No control frees the font it is given: the form's, labels' and buttons' fonts are
+            // freed here once the controls are gone.
+            var fonts = disposing ? Controls.Cast<Control>().Concat(versions.Controls.Cast<Control>()).Select(control => control.Font).Append(Font).ToList() : null;
             if (disposing) brandIcon?.Dispose();
             base.Dispose(disposing);
+            fonts?.ForEach(font => font.Dispose());
         }
     }
 }
