@@ -19,6 +19,7 @@ namespace Microsoft.Web.WebView2.WinForms
             AutoScroll = true,
             Padding = new Padding(24)
         };
+        private static readonly Font TitleFont = new("Segoe UI", 18, FontStyle.Bold);
         private double zoomFactor = 1;
 
         public WebView2()
@@ -59,7 +60,7 @@ namespace Microsoft.Web.WebView2.WinForms
         {
             page.SuspendLayout();
             while (page.Controls.Count > 0) page.Controls[0].Dispose();
-            page.Controls.Add(new Label { Text = document.Title, AutoSize = true, Font = new Font("Segoe UI", 18, FontStyle.Bold) });
+            page.Controls.Add(new Label { Text = document.Title, AutoSize = true, Font = TitleFont });
             page.Controls.Add(new Label { Text = document.Address, AutoSize = true, ForeColor = Color.Gray, Margin = new Padding(3, 3, 3, 16) });
             foreach (var link in document.Links)
             {
