@@ -718,8 +718,7 @@ internal sealed class MainWindow : Form
                 MessageBoxButtons.YesNo,
                 MessageBoxIcon.Information) == DialogResult.Yes)
             {
-                var info = new System.Diagnostics.ProcessStartInfo(
-                    "https://developer.microsoft.com/en-us/microsoft-edge/webview2/#download-section")
+                var info = new System.Diagnostics.ProcessStartInfo(UrlPolicy.RuntimePage)
                 {
                     UseShellExecute = true
                 };

@@ -83,7 +83,7 @@ namespace DrariTia
                 };
                 button.FlatAppearance.BorderSize = 0;
                 button.FlatAppearance.MouseOverBackColor = Selected;
-                button.Click += (_, __) => navigate("https://www.pelravo.com/" + section.Key);
+                button.Click += (_, __) => navigate(UrlPolicy.Home + section.Key);
                 nav.Controls.Add(button);
                 tabs[i] = button;
             }
