@@ -323,12 +323,12 @@ internal sealed class MainWindow : Form
             // The script only runs on official pages, so the header is never sized from another
             // site's DOM.
             if (!UrlPolicy.IsOfficial(view.CoreWebView2.Source)) return;
-            var v = await view.CoreWebView2.ExecuteScriptAsync(
+            var raw = await view.CoreWebView2.ExecuteScriptAsync(
                 "(()=>{const sidebar=document.querySelector('.app-shell[data-native-desktop=\"true\"] .app-sidebar');" +
                 "const edge=sidebar&&getComputedStyle(sidebar).display!=='none'?sidebar.getBoundingClientRect().right:0;" +
                 "return [edge,innerWidth];})()");
             if (IsDisposed || Disposing) return;
-            var values = new JavaScriptSerializer().Deserialize<double[]>(v);
+            var values = new JavaScriptSerializer().Deserialize<double[]>(raw);
             // The script returns [sidebarRightEdge, innerWidth] in CSS px. Any malformed,
             // zero-width or non-finite result leaves the header unchanged.
             if (values is not { Length: 2 } || values[1] <= 0 ||
@@ -769,7 +769,7 @@ internal sealed class MainWindow : Form
         payload["desktopSurface"] = measurements;
         await Task.Delay(350);
         CaptureWindow("smoke-dashboard-scroll.png");
-        var releaseDialog = new ReleaseInfo
+        var release = new ReleaseInfo
         {
             versionName = "1.0.6",
             releaseNotes = new[]
@@ -778,7 +778,7 @@ internal sealed class MainWindow : Form
                 "Les outils de réunion sont regroupés dans Plus."
             }
         };
-        using (var dialog = new UpdateDialog("1.0.5", releaseDialog, false))
+        using (var dialog = new UpdateDialog("1.0.5", release, false))
         {
             dialog.Show(this);
             dialog.Activate();
@@ -831,9 +831,9 @@ internal sealed class MainWindow : Form
                 view.ZoomFactor = zoom;
                 await Task.Delay(250);
                 await AlignHeaderSidebar();
-                var v = await core.ExecuteScriptAsync(
+                var raw = await core.ExecuteScriptAsync(
                     "(()=>{const r=document.querySelector('.app-sidebar').getBoundingClientRect();return [r.right,innerWidth];})()");
-                var value = new JavaScriptSerializer().Deserialize<double[]>(v)!;
+                var value = new JavaScriptSerializer().Deserialize<double[]>(raw)!;
                 var expected = (int)Math.Round(value[0] * view.ClientSize.Width / value[1]);
                 // A difference of up to 1 px is tolerated for rounding.
                 if (Math.Abs(header.SidebarWidthPixels - expected) > 1)

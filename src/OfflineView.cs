@@ -128,7 +128,7 @@ namespace DrariTia
             // An unknown path, or the root where the trimmed segment is empty, gives -1 from
             // FindIndex and is clamped to 0, the home section.
             var index = System.Math.Max(0, System.Array.FindIndex(Sections, section => section.Key == segment));
-            this.title.Text = Sections[index].Label;
+            title.Text = Sections[index].Label;
             status.Text = disconnected ? "Pas de connexion Internet" : "Connexion à PelraVo indisponible";
             for (var i = 0; i < tabs.Length; i++)
             {

@@ -111,7 +111,7 @@ namespace DrariTia
                 ForeColor = Color.FromArgb(20, 23, 53),
                 AutoEllipsis = false
             };
-            (parent ?? (Control)this).Controls.Add(label);
+            (parent ?? this).Controls.Add(label);
             return label;
         }
 
